@@ -1,0 +1,12 @@
+namespace LorneRex.ServiceLibrary
+{
+    public enum MessageType
+    {
+        ChatMessage,
+        UserEnter,
+        UserLeave,
+        ReceiveWhisper,
+        Control,
+        DesktopShare,
+    };
+}
