@@ -8,5 +8,7 @@ namespace LorneRex.ServiceLibrary
         ReceiveWhisper,
         Control,
         DesktopShare,
+        mind_map,
+        Show_All_Users,
     };
 }

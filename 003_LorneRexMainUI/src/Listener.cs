@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.Windows.Forms;
 using LorneRex.ServiceLibrary;
+using LorneRex.Common;
 
 namespace LorneRex.MainUI {
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Reentrant)]
@@ -44,7 +45,7 @@ namespace LorneRex.MainUI {
 
         public int Proto=0;
         public void SetTargetAddress(string TargetIP, int PortNumber) {
-            if (Proto == (int)Protocol.http) {
+            if (Proto == (int)ConnectionMode.HTTP) {
                 TargetAddress = "http://" + TargetIP + ":" + PortNumber.ToString() + "/MMeeting/";
             } else {
                 TargetAddress = "net.tcp://" + TargetIP + ":" +
@@ -56,7 +57,7 @@ namespace LorneRex.MainUI {
             
             string endpointaddress = TargetAddress;
 
-            if (Proto == (int)Protocol.http) {
+            if (Proto == (int)ConnectionMode.HTTP) {
                 WSDualHttpBinding wsDualBinding = new WSDualHttpBinding();
 
                 ListenerChannelfactory = new DuplexChannelFactory<IMMService>
