@@ -27,6 +27,7 @@ namespace LorneRex.ServiceLibrary
                 // Add to members list if not exists
                 if (!MembersList.ContainsKey(person))
                     MembersList.Add(person, channel);
+                CurrentPerson = person;
 
                 // Notify members
                 foreach (Person p in MembersList.Keys)
@@ -59,8 +60,9 @@ namespace LorneRex.ServiceLibrary
                 // Remove it from the list
                 IServerCallbackToClient channel = OperationContext.Current.GetCallbackChannel<IServerCallbackToClient>();
 
-                if (MembersList.ContainsKey(person))
-                    MembersList.Remove(person);
+                Person member = GetPersonObj(person.Name);
+                if (member != null)
+                    MembersList.Remove(member);
 
                 // Notify everyone that this client has left by calling the callback UserLeft().
                 foreach (Person p in MembersList.Keys)
@@ -96,6 +98,9 @@ namespace LorneRex.ServiceLibrary
 
         public void Whisper(string to, string msg)
         {
+            IServerCallbackToClient channel = GetMemberHandler(to);
+            if (channel != null)
+                channel.ReceiveWhisper(CurrentPerson, msg);
         }
 
         #endregion
@@ -105,6 +110,11 @@ namespace LorneRex.ServiceLibrary
         /// Dictionary of connected members and their callback channels.
         /// </summary>
         static readonly Dictionary<Person, IServerCallbackToClient> MembersList = new Dictionary<Person, IServerCallbackToClient>();
+
+        /// <summary>
+        /// The member who subscribed on this session.
+        /// </summary>
+        private Person CurrentPerson;
 
         #endregion
 

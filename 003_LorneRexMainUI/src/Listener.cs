@@ -78,7 +78,7 @@ namespace LorneRex.MainUI {
         }
 
         public void Dispose() {
-            ListenerClient.Subscribe(ListenerName);
+            ListenerClient.Unsubscribe(ListenerName);
             ListenerChannelfactory.Close();
         }
 
@@ -95,6 +95,13 @@ namespace LorneRex.MainUI {
             }
         }
         public void ReceiveWhisper(Person SenderName, string StrMsg) {
+            if (eventMessageRecd!=null) {
+                MessageEventArgs args = new MessageEventArgs();
+                args.person = new Person(SenderName.ImageURL,SenderName.Name);
+                args.message = StrMsg;
+                args.msgType = MessageType.ReceiveWhisper;
+                eventMessageRecd(args);
+            }
         }
         public void UserEnter(Person PersonName) { 
              

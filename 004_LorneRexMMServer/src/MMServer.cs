@@ -10,11 +10,12 @@ namespace LorneRex.MMServer
     public class MMServer : Form
     {
         private System.ComponentModel.IContainer components = null;
+        private CMMServiceHost NewMMServiceHost;
 
         public MMServer(int PortNumber)
         {
             InitializeComponent();
-            CMMServiceHost NewMMServiceHost = new CMMServiceHost();
+            NewMMServiceHost = new CMMServiceHost();
             NewMMServiceHost.StartServer(PortNumber);
         }
 
@@ -24,6 +25,8 @@ namespace LorneRex.MMServer
             {
                 components.Dispose();
             }
+            if (disposing)
+                NewMMServiceHost.StopServer();
             base.Dispose(disposing);
         }
 
