@@ -177,6 +177,34 @@ namespace LorneRex.Tests
             }
         }
 
+        [Fact]
+        public void SayGoesOnPastAMemberGoneWithoutLeavingAndWhileOthersJoinAndLeave()
+        {
+            MMService service = new MMService();
+            using (Member ann = Join("go-on-ann"))
+            {
+                ((ICommunicationObject)Join("go-on-gone").Service).Abort();
+                Meeting.Settle();
+                service.Say(ann.Person, "past the gone", MessageType.ChatMessage);
+                ann.WaitFor("ChatMessage go-on-ann: past the gone");
+            }
+
+            // Bob says all the while he joins and leaves; as the sender he gets none of it himself.
+            Person bob = new Person(null, "go-on-bob");
+            bool done = false;
+            Exception failed = null;
+            Thread says = new Thread(() =>
+            {
+                try { while (!done) service.Say(bob, "while joining", MessageType.Control); }
+                catch (Exception e) { failed = e; }
+            });
+            says.Start();
+            Join(bob.Name).Dispose();
+            done = true;
+            says.Join();
+            Assert.Null(failed);
+        }
+
         [Theory]
         [InlineData(ConnectionMode.TCP)]
         [InlineData(ConnectionMode.HTTP)]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
@@ -26,7 +27,7 @@ namespace LorneRex.ServiceLibrary
 
                 // Add to members list if not exists
                 if (!MembersList.ContainsKey(person))
-                    MembersList.Add(person, channel);
+                    MembersList.TryAdd(person, channel);
                 CurrentPerson = person;
 
                 // Notify members
@@ -36,7 +37,14 @@ namespace LorneRex.ServiceLibrary
                     {
                         IServerCallbackToClient clientChannel = null;
                         MembersList.TryGetValue(p, out clientChannel);
-                        clientChannel.UserEnter(person);
+                        try
+                        {
+                            clientChannel.UserEnter(person);
+                        }
+                        catch
+                        {
+                            // A member gone without leaving must not keep the others from it.
+                        }
                     }
                 }
 
@@ -62,7 +70,7 @@ namespace LorneRex.ServiceLibrary
 
                 Person member = GetPersonObj(person.Name);
                 if (member != null)
-                    MembersList.Remove(member);
+                    MembersList.TryRemove(member, out _);
 
                 // Notify everyone that this client has left by calling the callback UserLeft().
                 foreach (Person p in MembersList.Keys)
@@ -71,7 +79,14 @@ namespace LorneRex.ServiceLibrary
                     {
                         IServerCallbackToClient clientChannel = null;
                         MembersList.TryGetValue(p, out clientChannel);
-                        clientChannel.UserLeave(person);
+                        try
+                        {
+                            clientChannel.UserLeave(person);
+                        }
+                        catch
+                        {
+                            // A member gone without leaving must not keep the others from it.
+                        }
                     }
                 }
 
@@ -109,7 +124,7 @@ namespace LorneRex.ServiceLibrary
         /// <summary>
         /// Dictionary of connected members and their callback channels.
         /// </summary>
-        static readonly Dictionary<Person, IServerCallbackToClient> MembersList = new Dictionary<Person, IServerCallbackToClient>();
+        static readonly ConcurrentDictionary<Person, IServerCallbackToClient> MembersList = new ConcurrentDictionary<Person, IServerCallbackToClient>();
 
         /// <summary>
         /// The member who subscribed on this session.
@@ -146,7 +161,14 @@ namespace LorneRex.ServiceLibrary
                     // Send message to other members
                     IServerCallbackToClient clientChannel = null;
                     MembersList.TryGetValue(p, out clientChannel);
-                    clientChannel.Receive(person, Msg, MsgType);
+                    try
+                    {
+                        clientChannel.Receive(person, Msg, MsgType);
+                    }
+                    catch
+                    {
+                        // A member gone without leaving must not keep the others from it.
+                    }
                 }
             }
         }
