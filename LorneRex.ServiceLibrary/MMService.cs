@@ -106,9 +106,9 @@ namespace LorneRex.ServiceLibrary
         /// </summary>
         /// <param name="name">client name</param>
         /// <param name="Msg">message string</param>
-        public void Say(Person person1, string Msg, MessageType MsgType)
+        public void Say(Person person, string Msg, MessageType MsgType)
         {
-            BroadcastMessage(person1, Msg, MsgType);
+            BroadcastMessage(person, Msg, MsgType);
         }
 
         public void Whisper(string to, string msg)
