@@ -49,26 +49,24 @@ namespace LorneRex.MainUI {
                 TargetAddress = "http://" + TargetIP + ":" + PortNumber.ToString() + "/MMeeting/";
             } else {
                 TargetAddress = "net.tcp://" + TargetIP + ":" +
-                    ((int)(PortNumber + 2)).ToString() + "/MMeeting/";
+                    (PortNumber + 2).ToString() + "/MMeeting/";
             }
         }
         public void Initialize() {
             
             
-            string endpointaddress = TargetAddress;
-
             if (Proto == (int)ConnectionMode.HTTP) {
                 WSDualHttpBinding wsDualBinding = new WSDualHttpBinding();
 
                 ListenerChannelfactory = new DuplexChannelFactory<IMMService>
-                                        (this, wsDualBinding, new EndpointAddress(endpointaddress));
+                                        (this, wsDualBinding, new EndpointAddress(TargetAddress));
             } else {
                 
                 NetTcpBinding binding = new NetTcpBinding();
                
                 binding.Security.Mode = SecurityMode.None;
                 ListenerChannelfactory = new DuplexChannelFactory<IMMService>(
-                                this, binding, new EndpointAddress(endpointaddress));
+                                this, binding, new EndpointAddress(TargetAddress));
             }
             ListenerClient = ListenerChannelfactory.CreateChannel();
 
